@@ -1,0 +1,41 @@
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Brimeto.Empower.Manager.Tests
+{
+    using Brimeto.Empower.Common;
+    using Xunit;
+
+    /// <summary>
+    /// The rules that ModuleManager keeps while no ModMan service is there.
+    /// </summary>
+    public class NoServiceTests
+    {
+        /// <summary>
+        /// Without a service the manager reports nothing and refuses what must throw.
+        /// </summary>
+        [Fact]
+        public void WithoutServiceTheManagerIsUnavailable()
+        {
+            ModuleManager manager = ModuleManager.Instance;
+            try
+            {
+                Assert.False(manager.IsAPIAvailable());
+                Assert.Equal(0u, manager.ModuleBayCount);
+                Assert.Null(manager.GetModuleStatus(0));
+                Assert.Equal(-1, manager.GetModuleBayIndex("x"));
+                Assert.False(manager.NotifyUserEnable(0, true));
+                Assert.Throws<ModuleManagerException>(() => manager.GetProperties(0));
+                Assert.Throws<ModuleManagerException>(() => manager.PropertiesChangeEventEnable[0]);
+                Assert.Throws<ModuleManagerException>(() => manager.PropertiesChangeEventEnable[0] = true);
+            }
+            finally
+            {
+                manager.Dispose();
+            }
+
+            ModuleManager next = ModuleManager.Instance;
+            Assert.NotSame(manager, next);
+            next.Dispose();
+        }
+    }
+}

@@ -754,18 +754,21 @@ namespace Brimeto.Empower.Manager
                     }
 
                     // Faulted is unhooked before closing so a fault raised by Close does not
-                    // re-enter this method. Abort is the fallback when Close throws.
+                    // re-enter this method. The close is bounded because a duplex channel's
+                    // close can wait out the whole close timeout (it always does under Mono);
+                    // Abort is the fallback when Close throws. Dispose closes the channel once
+                    // more, so it runs only after a clean close and never on an aborted channel.
                     try
                     {
                         (( IClientChannel )this.ModuleManagerControl).Faulted -= this.ModuleManager_Faulted;
-                        (( IClientChannel )this.ModuleManagerControl).Close();
+                        (( IClientChannel )this.ModuleManagerControl).Close(TimeSpan.FromSeconds(1));
+                        (( IDisposable )this.ModuleManagerControl).Dispose();
                     }
                     catch( Exception )
                     {
                         (( IClientChannel )this.ModuleManagerControl).Abort();
                     }
 
-                    (( IDisposable )this.ModuleManagerControl).Dispose();
                     this.ModuleManagerControl = null;
                 }
             }

@@ -2,7 +2,9 @@
 
 namespace Brimeto.Empower.Manager.Tests
 {
+    using System.Threading;
     using Brimeto.Empower.Common;
+    using Brimeto.Empower.ModMan;
     using Xunit;
 
     /// <summary>
@@ -11,12 +13,14 @@ namespace Brimeto.Empower.Manager.Tests
     public class NoServiceTests
     {
         /// <summary>
-        /// Without a service the manager reports nothing and refuses what must throw.
+        /// Without a service the manager reports nothing and refuses what must throw; once the
+        /// service starts it raises APIAvailable and answers.
         /// </summary>
         [Fact]
         public void WithoutServiceTheManagerIsUnavailable()
         {
             ModuleManager manager = ModuleManager.Instance;
+            ModManService service = null;
             try
             {
                 Assert.False(manager.IsAPIAvailable());
@@ -27,10 +31,20 @@ namespace Brimeto.Empower.Manager.Tests
                 Assert.Throws<ModuleManagerException>(() => manager.GetProperties(0));
                 Assert.Throws<ModuleManagerException>(() => manager.PropertiesChangeEventEnable[0]);
                 Assert.Throws<ModuleManagerException>(() => manager.PropertiesChangeEventEnable[0] = true);
+
+                ManualResetEvent available = new ManualResetEvent(false);
+                manager.APIAvailable += (sender, e) => available.Set();
+                service = ModuleManagerTests.StartService();
+                Assert.True(available.WaitOne(ModuleManagerTests.EventTimeout));
+                Assert.Equal(4u, manager.ModuleBayCount);
             }
             finally
             {
                 manager.Dispose();
+                if (service != null)
+                {
+                    service.Stop();
+                }
             }
 
             ModuleManager next = ModuleManager.Instance;

@@ -148,6 +148,20 @@ namespace Brimeto.Empower.Manager
         /// Disposal guard
         /// </summary>
         private bool Disposed = false;
+
+        /// <summary>
+        /// Set on a thread while it runs the available worker, so that Dispose called from an
+        /// APIAvailable handler does not wait for its own worker.
+        /// </summary>
+        [ThreadStatic]
+        private static bool onAvailableWorker;
+
+        /// <summary>
+        /// Set on a thread while it runs the unavailable worker, so that Dispose called from an
+        /// APIUnavailable handler does not wait for its own worker.
+        /// </summary>
+        [ThreadStatic]
+        private static bool onUnavailableWorker;
         #endregion
 
         /// <summary>
@@ -289,9 +303,9 @@ namespace Brimeto.Empower.Manager
           try
           {
               // IsConnected is not checked. When disconnected the proxy is null, and the exception
-              // is handled like a service failure, returning false.
-              this.ModuleManagerControl.SubscribePropertiesNotifications(moduleBay, enable);
-              result = true;
+              // is handled like a service failure, returning false. A rejected subscribe returns
+              // false too.
+              result = this.ModuleManagerControl.SubscribePropertiesNotifications(moduleBay, enable);
           }
           catch (Exception)
           {
@@ -345,6 +359,8 @@ namespace Brimeto.Empower.Manager
             {
                 if (!this.Disposed)
                 {
+                    // Set first, so a worker that reconnects while Dispose waits for it gives up.
+                    this.Disposed = true;
                     this.SuppressAvailabilityEvent = true;
 
                     if (this.APIDisposingEvent != null)
@@ -358,11 +374,13 @@ namespace Brimeto.Empower.Manager
                     // during disposal.
                     this.Disconnect();
 
-                    // Polls every 10 ms until the workers clear their flags. The wait handles are
-                    // released below only after that, because the workers still read them.
-                    while (this.AvailableThreadRunning || this.UnavailableThreadRunning)
+                    // Polls every 10 ms until the workers clear their flags, releasing the lock
+                    // meanwhile because a worker's Connect takes it. A worker that called Dispose
+                    // from its handler is not waited for. The wait handles are released below only
+                    // after that, because the workers still read them.
+                    while ((this.AvailableThreadRunning && !onAvailableWorker) || (this.UnavailableThreadRunning && !onUnavailableWorker))
                     {
-                        Thread.Sleep(10);
+                        Monitor.Wait(syncRoot, 10);
                     }
 
                     if (this.ModManIPCAvailableEvent != null)
@@ -379,7 +397,6 @@ namespace Brimeto.Empower.Manager
 
                     // Clearing the static lets the next Instance access build a fresh manager.
                     instance = null;
-                    this.Disposed = true;
                 }
             }
         }
@@ -402,12 +419,11 @@ namespace Brimeto.Empower.Manager
             {
                 try
                 {
-                    // The throw for a false return is caught just below. An unknown bay therefore
-                    // also tears down the channel and surfaces as "service unavailable". When
+                    // A false return, as for an unknown bay, gives null and keeps the channel. When
                     // disconnected the result is null with no exception.
                     if (!this.ModuleManagerControl.GetModuleInformation(moduleBayIndex, out status))
                     {
-                        throw new ModuleManagerException("The module information is unavailable");
+                        status = null;
                     }
                 }
                 catch (Exception)
@@ -791,6 +807,7 @@ namespace Brimeto.Empower.Manager
         /// <param name="obj">WorkerSettings object.</param>
         private void APIUnavailableWorker(object obj)
         {
+            onUnavailableWorker = true;
             // Handlers run on a thread-pool thread.
             if (!(obj as WorkerSettings).SuppressNotification && this.APIUnavailable != null)
             {
@@ -823,6 +840,7 @@ namespace Brimeto.Empower.Manager
             // Cleared last, after the handles are no longer used, because Dispose waits on this
             // flag.
             this.UnavailableThreadRunning = false;
+            onUnavailableWorker = false;
         }
 
         /// <summary>
@@ -856,12 +874,14 @@ namespace Brimeto.Empower.Manager
         /// <param name="obj">WorkerSettings object.</param>
         private void APIAvailableWorker(object obj)
         {
+            onAvailableWorker = true;
             if (!(obj as WorkerSettings).SuppressNotification && this.APIAvailable != null)
             {
                 this.APIAvailable.Invoke(this, new EventArgs());
             }
 
             this.AvailableThreadRunning = false;
+            onAvailableWorker = false;
         }
 
         /// <summary>

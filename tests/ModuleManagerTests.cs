@@ -48,18 +48,14 @@ namespace Brimeto.Empower.Manager.Tests
         }
 
         /// <summary>
-        /// Occupied and empty bays report their status; a bay past the count throws, and the
-        /// manager then drops the channel and reconnects.
+        /// Occupied and empty bays report their status; a bay past the count gives null and
+        /// keeps the channel.
         /// </summary>
         [Fact]
         public void ReportsModuleStatus()
         {
             WithService((service, manager) =>
             {
-                BlockingCollection<string> availability = new BlockingCollection<string>();
-                manager.APIUnavailable += (sender, e) => availability.Add("unavailable");
-                manager.APIAvailable += (sender, e) => availability.Add("available");
-
                 IModuleStatus occupied = manager.GetModuleStatus(0);
                 Assert.Equal(0u, occupied.ModuleBay);
                 Assert.True(occupied.ModulePresent);
@@ -69,11 +65,7 @@ namespace Brimeto.Empower.Manager.Tests
                 Assert.False(empty.ModulePresent);
                 Assert.Null(empty.UsbDetails);
 
-                Assert.Throws<ModuleManagerException>(() => manager.GetModuleStatus(9));
-                string first, second;
-                Assert.True(availability.TryTake(out first, EventTimeout));
-                Assert.True(availability.TryTake(out second, EventTimeout));
-                Assert.Equal(new[] { "unavailable", "available" }, new[] { first, second });
+                Assert.Null(manager.GetModuleStatus(9));
                 Assert.True(manager.IsAPIAvailable());
             });
         }
@@ -126,6 +118,7 @@ namespace Brimeto.Empower.Manager.Tests
 
         /// <summary>
         /// A bay whose property subscription is turned off raises no PropertiesChanged; another does.
+        /// A subscription the service rejects throws.
         /// </summary>
         [Fact]
         public void SubscribesToPropertiesPerBay()
@@ -138,6 +131,7 @@ namespace Brimeto.Empower.Manager.Tests
                 Assert.True(manager.PropertiesChangeEventEnable[0]);
                 manager.PropertiesChangeEventEnable[0] = false;
                 Assert.False(manager.PropertiesChangeEventEnable[0]);
+                Assert.Throws<ModuleManagerException>(() => manager.PropertiesChangeEventEnable[9] = true);
 
                 service.SetProperty(0, "Firmware", "2");
                 service.SetProperty(2, "Firmware", "3");

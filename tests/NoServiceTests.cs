@@ -14,7 +14,7 @@ namespace Brimeto.Empower.Manager.Tests
     {
         /// <summary>
         /// Without a service the manager reports nothing and refuses what must throw; once the
-        /// service starts it raises APIAvailable and answers.
+        /// service starts it raises APIAvailable, whose handler can query and dispose the manager.
         /// </summary>
         [Fact]
         public void WithoutServiceTheManagerIsUnavailable()
@@ -32,11 +32,18 @@ namespace Brimeto.Empower.Manager.Tests
                 Assert.Throws<ModuleManagerException>(() => manager.PropertiesChangeEventEnable[0]);
                 Assert.Throws<ModuleManagerException>(() => manager.PropertiesChangeEventEnable[0] = true);
 
+                uint moduleBayCount = 0;
                 ManualResetEvent available = new ManualResetEvent(false);
-                manager.APIAvailable += (sender, e) => available.Set();
+                manager.APIAvailable += (sender, e) =>
+                {
+                    moduleBayCount = manager.ModuleBayCount;
+                    manager.Dispose();
+                    available.Set();
+                };
                 service = ModuleManagerTests.StartService();
                 Assert.True(available.WaitOne(ModuleManagerTests.EventTimeout));
-                Assert.Equal(4u, manager.ModuleBayCount);
+                Assert.Equal(4u, moduleBayCount);
+                Assert.False(manager.IsAPIAvailable());
             }
             finally
             {

@@ -193,14 +193,14 @@ namespace Brimeto.Empower.Manager
             accessControl.AddAccessRule(localServiceRule);
             accessControl.AddAccessRule(normalUserRule);
 
-            bool status;
+            bool createdNew;
             // Named Global\ event that the service keeps set while its IPC endpoint is published.
             // It is manual-reset, so it stays signaled for every waiter until it is reset.
             // Creating it opens the existing event if one is already there. The access rules let
             // both the service and user sessions use the same object.
             this.ModManIPCAvailableEvent = new EventWaitHandle(false, EventResetMode.ManualReset, 
                                                                ModuleManagerAuxiliary.AvailabilityEventString,
-                                                               out status, accessControl);
+                                                               out createdNew, accessControl);
             this.APIDisposingEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
             this.PropertiesChangeEventEnable = new PropertiesChangedEventEnableIndexer(this);
 

@@ -737,9 +737,8 @@ namespace Brimeto.Empower.Manager
         /// <returns>True if operation is successful</returns>
         private bool Disconnect()
         {
-            bool result = true;
             this.CleanupChannels( /* disposing */ true );
-            return result;
+            return true;
         }
 
         /// <summary>
